@@ -6,6 +6,8 @@
  * falls to that switch's default arm: null keys, the enum's own name, a generic glyph or a 6 mm
  * step.
  */
+using System.IO;
+
 namespace PadPilot.Core;
 
 /// <summary>The things a gesture can be told to do.</summary>
