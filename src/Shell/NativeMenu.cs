@@ -115,6 +115,7 @@ internal sealed class NativeMenu
         // the accessibility theme.
         if (!SystemTheme.HighContrast && System.Windows.Application.Current is not null)
         { PadPilot.UI.GlassMenu.ShowAndWait(this, x, y); return; }
+        FollowSystemTheme();
         var actions = new Dictionary<int, Action>();
         var nextId = 1;
         var menu = Build(CreatePopupMenu(), ref nextId, actions);
