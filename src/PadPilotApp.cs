@@ -171,6 +171,11 @@ internal sealed class PadPilotApp
             _ui.BeginInvoke(DispatcherPriority.ApplicationIdle, () => TourWindow.Open(this));
         }
 
+        // PADPILOT_SETUP_PREVIEW: the setup wizard over a real settings window, installing and
+        // launching nothing. Queued, because Ask is modal and would hold the rest of Start.
+        if (AppEnv.SetupPreview)
+            _ui.BeginInvoke(DispatcherPriority.ApplicationIdle, () => { OpenSettings(); SetupWindow.Ask(); });
+
         // At most one of these toasts: a missing touchpad wins over the paused reminder, and in
         // off-screen runs only the paused one can appear.
         if (!HasTouchpad && !AppEnv.OffScreen)

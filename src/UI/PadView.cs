@@ -10,6 +10,7 @@ using System.Windows;
 using System.Windows.Media;
 using PadPilot.Core;
 using PadPilot.Shell;
+using Trigger = PadPilot.Core.Trigger;
 
 namespace PadPilot.UI;
 
@@ -63,7 +64,7 @@ internal sealed class PadView : FrameworkElement
         Unloaded += (_, _) => _fade.Stop();
     }
 
-    public void Show(TouchFrame frame, PadInfo pad, string? active)
+    public void Show(TouchFrame frame, PadInfo pad, string? active = null)
     {
         // Only a change in pad size affects the measured height. Ordinary frames skip remeasuring
         // and just repaint.
