@@ -4,8 +4,8 @@
  * installer's SHA-256 and the manifest's signature computed from the file and the key it is given.
  * Beside them is revoked.txt, the withdrawn-key list (the file of that name in the installer's
  * folder, empty if there is none). Only requests that carry the key in X-PadPilot-Key are answered;
- * any other gets 403. It speaks just enough HTTP/1.1 over a bare socket for PadPilot's GETs, so it
- * needs no URL reservation on Windows. Run it with
+ * any other gets 403. HttpListener does the HTTP; on Windows its 127.0.0.1 prefix may need a URL
+ * reservation (netsh http add urlacl) when not run elevated. Run it with
  *   dotnet run --project stubs/UpdateServer -- <installer> <version> <key> [port]
  * and point PADPILOT_UPDATE_URL at the manifest address it prints.
  */
@@ -19,7 +19,7 @@ namespace PadPilot.Stubs;
 
 public sealed class UpdateServer : IDisposable
 {
-    private readonly TcpListener _listener;
+    private readonly HttpListener _listener = new();
     private readonly string _installer, _version, _key;
 
     /// <summary>Where the manifest is served, e.g. http://127.0.0.1:5080/manifest.json.</summary>
@@ -29,9 +29,17 @@ public sealed class UpdateServer : IDisposable
     public UpdateServer(string installer, string version, string key, int port = 0)
     {
         (_installer, _version, _key) = (Path.GetFullPath(installer), version, key);
-        _listener = new TcpListener(IPAddress.Loopback, port);
+        if (port == 0)
+        {
+            // HttpListener can't be given port 0, so the OS picks a free one for a socket we let go of.
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+        }
+        _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         _listener.Start();
-        ManifestUrl = $"http://127.0.0.1:{((IPEndPoint)_listener.LocalEndpoint).Port}/manifest.json";
+        ManifestUrl = $"http://127.0.0.1:{port}/manifest.json";
         _ = Task.Run(Serve);
     }
 
@@ -48,37 +56,24 @@ public sealed class UpdateServer : IDisposable
         Console.ReadLine();
     }
 
-    /// <summary>Answers one connection at a time until disposed.</summary>
+    /// <summary>Answers one request at a time until disposed.</summary>
     private async Task Serve()
     {
         while (true)
         {
-            TcpClient client;
-            try { client = await _listener.AcceptTcpClientAsync(); }
-            catch (Exception ex) when (ex is SocketException or ObjectDisposedException) { return; }
-            using (client) await Answer(client.GetStream());
+            HttpListenerContext context;
+            try { context = await _listener.GetContextAsync(); }
+            catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException) { return; }
+            var name = context.Request.RawUrl?.TrimStart('/') ?? "";
+            var revoked = Path.Combine(Path.GetDirectoryName(_installer)!, "revoked.txt");
+            var (status, body) = context.Request.Headers["X-PadPilot-Key"] != _key ? (403, [])
+                : name == "manifest.json" ? (200, Manifest())
+                : name == "revoked.txt" ? (200, File.Exists(revoked) ? File.ReadAllBytes(revoked) : [])
+                : name == Path.GetFileName(_installer) ? (200, File.ReadAllBytes(_installer))
+                : (404, Array.Empty<byte>());
+            context.Response.StatusCode = status;
+            context.Response.Close(body, willBlock: true);
         }
-    }
-
-    /// <summary>Reads a GET's head (there is no body) and writes the whole answer, then closes.</summary>
-    private async Task Answer(NetworkStream stream)
-    {
-        using var reader = new StreamReader(stream, Encoding.ASCII, leaveOpen: true);
-        var name = (await reader.ReadLineAsync())?.Split(' ') is [_, var target, ..] ? target.TrimStart('/') : "";
-        string? key = null;
-        for (string? line; !string.IsNullOrEmpty(line = await reader.ReadLineAsync());)
-            if (line.Split(':', 2) is [var header, var value] && header.Trim().Equals("X-PadPilot-Key", StringComparison.OrdinalIgnoreCase))
-                key = value.Trim();
-
-        var revoked = Path.Combine(Path.GetDirectoryName(_installer)!, "revoked.txt");
-        var (status, body) = key != _key ? ("403 Forbidden", [])
-            : name == "manifest.json" ? ("200 OK", Manifest())
-            : name == "revoked.txt" ? ("200 OK", File.Exists(revoked) ? File.ReadAllBytes(revoked) : [])
-            : name == Path.GetFileName(_installer) ? ("200 OK", File.ReadAllBytes(_installer))
-            : ("404 Not Found", Array.Empty<byte>());
-        await stream.WriteAsync(Encoding.ASCII.GetBytes(
-            $"HTTP/1.1 {status}\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n"));
-        await stream.WriteAsync(body);
     }
 
     /// <summary>
@@ -95,5 +90,5 @@ public sealed class UpdateServer : IDisposable
         return JsonSerializer.SerializeToUtf8Bytes(new { version, notes, url, sha256, signature });
     }
 
-    public void Dispose() => _listener.Stop();
+    public void Dispose() => _listener.Close();
 }
