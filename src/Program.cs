@@ -165,7 +165,7 @@ static class Program
         if (args.Contains("--install") && !AppEnv.Sandbox && Installer.CanInstall)
         {
             StartLog(args);
-            if (args.Contains("--silent")) { Installer.Install(null, true); return 0; }
+            if (args.Contains("--silent")) { Installer.Install(true, null); return 0; }
             // Builds a WPF Application so windows can be shown; explicit shutdown keeps closing a
             // window from ending it.
             new System.Windows.Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
