@@ -101,7 +101,8 @@ internal static class Licence
 
         var userRecord = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PadPilot", "trial.txt");
-        var inFolder = ParseDate(Read("trial.txt"));
+        // A sandbox folder's own record can only have been written by hand, so it counts for nothing.
+        var inFolder = registerHandler ? ParseDate(Read("trial.txt")) : null;
         var forUser = ParseDate(Read(userRecord));
         _trialStart = inFolder < forUser || forUser is null ? inFolder : forUser;
         if (!registerHandler) return;
@@ -132,12 +133,12 @@ internal static class Licence
     /// Fetches the withdrawn list from beside the update manifest and keeps it; true when that
     /// changed Revoked. A network failure keeps the last list. Without a stored key there is
     /// nothing to withdraw, and a sandbox run asks only when PADPILOT_UPDATE_URL points it
-    /// somewhere.
+    /// at this machine.
     /// </summary>
     public static async Task<bool> RefreshRevocationsAsync()
     {
         if (!Paid || _key is null) return false;
-        if (AppEnv.Sandbox && Environment.GetEnvironmentVariable("PADPILOT_UPDATE_URL") is null) return false;
+        if (AppEnv.Sandbox && !(Uri.TryCreate(Updater.ManifestUrl, UriKind.Absolute, out var at) && at.IsLoopback)) return false;
         string text;
         try
         {

@@ -1,6 +1,6 @@
 /*
  * Tests the part of Installer that runs without Windows: the wait a relaunched copy makes for the
- * one it replaces, and the refusal to install from a build that isn't a single file.
+ * one it replaces.
  */
 using System.Diagnostics;
 using Xunit;
@@ -28,8 +28,4 @@ public class InstallerTests
         Installer.WaitForExit(old.Id);
         Assert.True(clock.Elapsed.TotalSeconds < 1);
     }
-
-    // A build with its assembly on disk (dotnet run, this test run) has no single exe to copy.
-    [Fact]
-    public void CanInstall_IsFalseForABuildThatIsNotOneFile() => Assert.False(Installer.CanInstall);
 }

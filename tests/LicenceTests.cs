@@ -19,7 +19,7 @@ public class LicenceTests
     [InlineData(2, null, "Trial")]      // the user's trial carries into a fresh folder
     [InlineData(20, null, "Expired")]   // and ends by time
     [InlineData(-1, null, "Expired")]   // the clock set back before it began
-    [InlineData(20, 0, "Expired")]      // a later start in the folder doesn't restart it
+    [InlineData(null, 0, "Expired")]    // nor does a start written into the folder by hand
     public void SandboxRunGetsOnlyTheUsersTrial(int? userDaysAgo, int? folderDaysAgo, string expected)
     {
         var root = Directory.CreateTempSubdirectory("padpilot-licence-").FullName;

@@ -166,12 +166,13 @@ internal sealed class Engine : IDisposable
     internal void OnFrame(TouchFrame frame, PadInfo pad)
     {
         _pad = pad;
-        // Read once, so the whole frame works from one configuration.
-        var config = _config;
         string active = "";
-        if (!config.Paused)
+        lock (_gate)
         {
-            lock (_gate)
+            // Read once, so the whole frame works from one configuration, and under the lock, so a
+            // pause whose Release ran while this frame waited isn't undone by it.
+            var config = _config;
+            if (!config.Paused)
             {
                 var device = _devices.GetValue(pad, _ => new Device());
                 bool touching = frame.Contacts.Count > 0;

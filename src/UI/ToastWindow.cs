@@ -72,7 +72,9 @@ internal sealed class ToastWindow : Window
         row.Children.Add(icon);
         if (actionLabel is not null && action is not null)
         {
-            var button = new Button { Content = actionLabel, Margin = new Thickness(0, 10, 0, 0), HorizontalAlignment = HorizontalAlignment.Right, MinWidth = 96 };
+            // Not focusable: a click focusing it would make WPF call SetFocus, which activates the
+            // toast despite NOACTIVATE.
+            var button = new Button { Content = actionLabel, Margin = new Thickness(0, 10, 0, 0), HorizontalAlignment = HorizontalAlignment.Right, MinWidth = 96, Focusable = false };
             // The accent style lives in the Fluent dictionary merged into the card below.
             button.SetResourceReference(StyleProperty, "AccentButtonStyle");
             // Closed first, so an action that pops a toast of its own isn't closed with this one.
