@@ -11,7 +11,6 @@
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
-using System.Reflection;
 using Microsoft.Win32;
 using PadPilot.Shell;
 
@@ -131,15 +130,10 @@ internal static class Installer
         {
             key.SetValue("DisplayName", "PadPilot");
             key.SetValue("DisplayVersion", AppEnv.Version);
-            key.SetValue("Publisher", typeof(Installer).Assembly.GetCustomAttribute<AssemblyCompanyAttribute>()?.Company ?? "PadPilot");
             key.SetValue("DisplayIcon", InstalledExe);
             key.SetValue("InstallLocation", InstallFolder);
             key.SetValue("UninstallString", $"\"{InstalledExe}\" --uninstall");
             key.SetValue("QuietUninstallString", $"\"{InstalledExe}\" --uninstall --silent");
-            key.SetValue("NoModify", 1, RegistryValueKind.DWord);
-            key.SetValue("NoRepair", 1, RegistryValueKind.DWord);
-            // In kilobytes.
-            key.SetValue("EstimatedSize", (int)(new FileInfo(InstalledExe).Length / 1024), RegistryValueKind.DWord);
         }
 
         progress?.Invoke(4, 0);

@@ -1,10 +1,8 @@
 /*
  * The app's plain text log, PadPilot.log in the data folder: one time-stamped line per entry,
  * written by the UI, touchpad and pipe threads alike. A lock keeps entries whole and in order, and
- * the file is opened only for each write, so nothing stays locked while the app idles. When the
- * file passes a megabyte it is moved to PadPilot.log.old (replacing the previous one), so an app
- * that runs for months keeps at most two files. Logging never throws: before Start, or when the
- * file can't be written, an entry is simply dropped.
+ * the file is opened only for each write, so nothing stays locked while the app idles. Logging
+ * never throws: before Start, or when the file can't be written, an entry is simply dropped.
  */
 using System.Globalization;
 using System.IO;
@@ -13,7 +11,6 @@ namespace PadPilot;
 
 internal static class Log
 {
-    private const long MaxBytes = 1024 * 1024;
     private static readonly object Gate = new();
     private static string? _path;
 
@@ -34,9 +31,6 @@ internal static class Log
                 return;
             try
             {
-                var file = new FileInfo(_path);
-                if (file.Exists && file.Length > MaxBytes)
-                    File.Move(_path, _path + ".old", overwrite: true);
                 // Shared for reading and writing, so a second copy of the app (setup, an update)
                 // can append at the same time, and the log can be read while the app runs.
                 using var stream = new FileStream(_path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete);

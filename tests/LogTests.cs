@@ -1,6 +1,6 @@
 /*
  * The log is written from the UI, touchpad and pipe threads at once: entries must land whole, one
- * time-stamped line each, none lost or torn, also across the roll-over to PadPilot.log.old.
+ * time-stamped line each, none lost or torn.
  */
 using System.Text.RegularExpressions;
 using Xunit;
@@ -16,7 +16,7 @@ public class LogTests
         try
         {
             Log.Start(folder);
-            const int count = 2500; // about 1.2 MB in all: past the roll-over once
+            const int count = 2500;
             var payload = new string('x', 200);
             Parallel.For(0, 2, new ParallelOptions { MaxDegreeOfParallelism = 2 }, t =>
             {
@@ -24,8 +24,7 @@ public class LogTests
                     Log.Write($"thread{t} line{i} {payload}");
             });
 
-            var log = Path.Combine(folder, "PadPilot.log");
-            var lines = File.ReadAllLines(log + ".old").Concat(File.ReadAllLines(log)).ToList();
+            var lines = File.ReadAllLines(Path.Combine(folder, "PadPilot.log"));
             // Every line starts with its time, so none was split or run into another.
             var time = new Regex(@"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d\.\d{3} ");
             Assert.All(lines, l => Assert.Matches(time, l));
