@@ -131,9 +131,9 @@ internal sealed class PadPilotApp
         // The message window must exist before RegisterHotkeys, which binds the hotkey to
         // MessageHandle; without it that handle would be zero.
         CreateMessageWindow();
+        HasTouchpad = Engine.HasTouchpad();
         _tray = new TrayIcon(this);
         RegisterHotkeys();
-        HasTouchpad = Engine.HasTouchpad();
         // Configured before Start so the engine begins with the loaded settings, the licence level
         // from InitLicence and the saved pause state.
         Reconfigure();

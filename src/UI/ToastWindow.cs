@@ -100,9 +100,10 @@ internal sealed class ToastWindow : Window
             Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 18, ShadowDepth = 3, Opacity = dark ? .5 : .18, Color = Colors.Black },
         };
         // The Fluent controls for the button only, rather than ThemeMode on a borderless layered
-        // window; the plain Fluent dictionary follows the system's light or dark setting.
+        // window; the Light or Dark dictionary, by the system's setting, since only those carry
+        // the colour brushes beside the styles.
         card.Resources.MergedDictionaries.Add(new ResourceDictionary
-            { Source = new Uri("pack://application:,,,/PresentationFramework.Fluent;component/Themes/Fluent.xaml") });
+            { Source = new Uri($"pack://application:,,,/PresentationFramework.Fluent;component/Themes/Fluent.{(dark ? "Dark" : "Light")}.xaml") });
         Content = card;
 
         _life = new DispatcherTimer { Interval = TimeSpan.FromSeconds(action is null ? 5 : 9) };
