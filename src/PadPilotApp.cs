@@ -733,7 +733,7 @@ internal sealed class PadPilotApp
         }
         catch (System.Exception ex) when (ex is System.Net.Http.HttpRequestException or System.IO.IOException
                                               or System.IO.InvalidDataException or System.Threading.Tasks.TaskCanceledException
-                                              or UnauthorizedAccessException)
+                                              or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
         {
             Log.Write("update", ex);
             // The exception's own message follows a fixed lead-in.

@@ -238,9 +238,9 @@ static class Program
         // Listening starts before the loop, but commands only run once the dispatcher is pumping.
         CommandPipe.Listen(app.Dispatcher, padpilot.HandleCommand);
 
-        app.Run();
+        var exitCode = app.Run();
         Log.Write("PadPilot stopped");
-        return Environment.ExitCode;
+        return exitCode;
     }
 }
 

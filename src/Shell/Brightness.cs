@@ -73,7 +73,7 @@ internal static class Brightness
         foreach (var method in service.ExecQuery(
             "SELECT * FROM WmiMonitorBrightnessMethods WHERE Active=TRUE"))
         {
-            dynamic parameters = method.SpawnInstance_().Methods_["WmiSetBrightness"].InParameters;
+            dynamic parameters = method.Methods_["WmiSetBrightness"].InParameters.SpawnInstance_();
             // Set takes up to a second to apply – return at once, like the volume keys
             parameters.Properties_["Timeout"].Value = 0;
             parameters.Properties_["Brightness"].Value = target;

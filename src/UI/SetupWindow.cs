@@ -379,9 +379,10 @@ internal sealed class SetupWindow : Window
         {
             // On an update the page finishes by itself: after 1800 ms the timer stops, so it fires
             // only once, and raises Click on Finish, running the same launch-and-close handler a
-            // user click would.
+            // user click would. A click before then stops the timer too, so nothing launches twice.
             var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(1800) };
             timer.Tick += (_, _) => { timer.Stop(); finish.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); };
+            finish.Click += (_, _) => timer.Stop();
             timer.Start();
         }
         return Layout(update ? "Updated" : "All done", stack, finish);
