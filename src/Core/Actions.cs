@@ -51,9 +51,9 @@ public static class Actions
         Preset.NewTab          => Key(0x54, ctrl: true),            // T
         Preset.CloseTab        => Key(0x57, ctrl: true),            // W
         Preset.ReopenTab       => Key(0x54, ctrl: true, shift: true),
-        Preset.Back            => Key(0xA6),
-        Preset.Forward         => Key(0xA7),
-        Preset.Refresh         => Key(0xA8),
+        Preset.Back            => Key(BrowserBack),
+        Preset.Forward         => Key(BrowserForward),
+        Preset.Refresh         => Key(BrowserRefresh),
         Preset.Copy            => Key(0x43, ctrl: true),
         Preset.Paste           => Key(0x56, ctrl: true),
         Preset.Cut             => Key(0x58, ctrl: true),
@@ -68,10 +68,10 @@ public static class Actions
         Preset.Screenshot      => Key(0x53, win: true, shift: true),
         Preset.FileExplorer    => Key(0x45, win: true),
         Preset.WindowsSettings => Key(0x49, win: true),
-        Preset.PlayPause       => Key(0xB3),
-        Preset.NextTrack       => Key(0xB0),
-        Preset.PreviousTrack   => Key(0xB1),
-        Preset.Mute            => Key(0xAD),
+        Preset.PlayPause       => Key(MediaPlayPause),
+        Preset.NextTrack       => Key(MediaNext),
+        Preset.PreviousTrack   => Key(MediaPrevious),
+        Preset.Mute            => Key(VolumeMute),
         // Lock and MiddleClick have no keystroke: one is a call to the system,
         // the other is a mouse button.
         _                      => null,
@@ -146,10 +146,10 @@ public static class Actions
     /// </summary>
     public static (Hotkey Up, Hotkey Down)? AdjustKeys(Adjust adjust) => adjust switch
     {
-        Adjust.Volume   => (Key(0xAF), Key(0xAE)),                     // volume up and down
-        Adjust.Seek     => (Key(0x27), Key(0x25)),                     // forward and back
-        Adjust.Tabs     => (Key(0x09, ctrl: true), Key(0x09, ctrl: true, shift: true)),
-        Adjust.Desktops => (Key(0x27, ctrl: true, win: true), Key(0x25, ctrl: true, win: true)),
+        Adjust.Volume   => (Key(VolumeUp), Key(VolumeDown)),
+        Adjust.Seek     => (Key(Right), Key(Left)),                    // forward and back
+        Adjust.Tabs     => (Key(Tab, ctrl: true), Key(Tab, ctrl: true, shift: true)),
+        Adjust.Desktops => (Key(Right, ctrl: true, win: true), Key(Left, ctrl: true, win: true)),
         _               => null,
     };
 
