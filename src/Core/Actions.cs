@@ -179,10 +179,10 @@ public static class Actions
         var scale = 6.0 / (Math.Clamp(binding.Speed, 1, 10) + 1);
         // Worked examples: Desktops at speed 1 gives 14 × 3 = 42 mm per step, and Scroll at speed
         // 10 gives 0.8 × 6 / 11 ≈ 0.44 mm.
-        var timing = BaseStepMm(binding.Adjust) * scale;
+        var step = BaseStepMm(binding.Adjust) * scale;
         // A twist set to Volume at speed 5 needs 1.2 × 4.5 = 5.4 mm of travel per step, so for the
         // same travel it steps less often than a slide does.
-        return twist ? timing * 4.5 : timing;
+        return twist ? step * 4.5 : step;
     }
 
     /// <summary>
