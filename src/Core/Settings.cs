@@ -98,9 +98,9 @@ public sealed class Binding
         if (!Enum.IsDefined(Adjust)) Adjust = Adjust.Volume;
         // Only Kind is reset by these checks. Preset, Keys, Target and the other values stay
         // stored as they were.
-        if (continuous is true && Kind is not ActionKind.Adjust and not ActionKind.None)
+        if (continuous && Kind is not ActionKind.Adjust and not ActionKind.None)
             Kind = ActionKind.None;
-        if (continuous is false && Kind is ActionKind.Adjust)
+        if (!continuous && Kind is ActionKind.Adjust)
             Kind = ActionKind.None;
         // The binding is changed in place and returned, so the dictionary that holds it keeps the
         // same object.
@@ -232,7 +232,7 @@ public sealed class Settings
     public Tuning Tuning(bool pro) => new()
     {
         EdgeMm = EdgeMm,
-        CornerMm = Math.Max(val1: EdgeMm + 4, val2: 10.0),
+        CornerMm = Math.Max(EdgeMm + 4, 10.0),
         HoldMs = HoldMs,
         SwipeMm = SwipeMm,
         ThreeFingerDrag = ThreeFingerDrag && pro,
