@@ -17,12 +17,11 @@ internal static class Brightness
     static object? _service;
     static int? _level;
     static DateTime _readAt = DateTime.MinValue;
+    static int _failures;
 
     // Change the brightness by `change` percent; returns the new level (0-100),
     // or null when the panel doesn't expose software brightness (HDR, DDC/CI,
     // external monitor) – mark unsupported so we stop trying.
-    static int _failures;
-
     public static int? Change(int change)
     {
         if (!Supported) return null;
