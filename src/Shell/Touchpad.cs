@@ -735,16 +735,16 @@ internal sealed class Touchpad : IDisposable
                         _preparsed, report, length) != HIDP_STATUS_SUCCESS) continue;
                 bool tip = false;
                 // A slot with no confidence field counts as confident.
-                bool hasConfidence = !f.HasConfidence;
+                bool confident = !f.HasConfidence;
                 for (int i = 0; i < usageCount; i++)
                 {
                     if (_usages[i] == UsageTipSwitch) tip = true;
-                    else if (_usages[i] == UsageConfidence) hasConfidence = true;
+                    else if (_usages[i] == UsageConfidence) confident = true;
                 }
                 if (!tip) continue;
 
                 // A contact the touchpad does not mark as confident, such as a palm, is dropped.
-                if (!hasConfidence) continue;
+                if (!confident) continue;
                 if (HidP_GetUsageValue(0, DesktopPage, f.Link, UsageX, out uint x, _preparsed, report, length)
                     != HIDP_STATUS_SUCCESS) continue;
                 if (HidP_GetUsageValue(0, DesktopPage, f.Link, UsageY, out uint y, _preparsed, report, length)
