@@ -60,19 +60,19 @@ static class Glass
         int length = Marshal.SizeOf(policy);
         // The policy is copied into unmanaged memory so its pointer can go in the attribute data;
         // the finally frees it even if the call throws.
-        IntPtr gch = Marshal.AllocHGlobal(length);
+        IntPtr pointer = Marshal.AllocHGlobal(length);
         try
         {
-            Marshal.StructureToPtr(policy, gch, false);
+            Marshal.StructureToPtr(policy, pointer, false);
             var data = new Native.WindowCompositionAttributeData
             {
                 Attribute = Native.WindowCompositionAttribute.WCA_ACCENT_POLICY,
-                Data = gch,
+                Data = pointer,
                 SizeOfData = length,
             };
             Native.SetWindowCompositionAttribute(handle, ref data);
         }
-        finally { Marshal.FreeHGlobal(gch); }
+        finally { Marshal.FreeHGlobal(pointer); }
     }
 
     /// <summary>The composed tint brushes, for elements drawn on top of the dress (the title bar) to match against.</summary>
