@@ -12,23 +12,21 @@ internal static class TrayMenu
 {
     public static void Show(PadPilotApp app)
     {
-        var s = app.Settings;
-
         var menu = new NativeMenu();
-        menu.Add("Settings", () => app.OpenSettings(), false, true, false, true, "\uE713");
-        menu.Add("Gestures", () => app.OpenSettings("gestures"), false, true, false, false, "\uE7C9");
-        menu.Add(app.Pro ? "App profiles" : "App profiles  (Pro)", () => app.OpenSettings("profiles"), false, true, false, false, "\uE71D");
+        menu.Add("Settings", () => app.OpenSettings(), isDefault: true, glyph: "\uE713");
+        menu.Add("Gestures", () => app.OpenSettings("gestures"), glyph: "\uE7C9");
+        menu.Add(app.Pro ? "App profiles" : "App profiles  (Pro)", () => app.OpenSettings("profiles"), glyph: "\uE71D");
         menu.Separator();
 
         // Only one of the two items is shown, chosen from the saved Paused flag, so the menu
         // offers the opposite of the current state.
-        if (s.Paused)
-            menu.Add("Resume gestures", () => app.SetPaused(false), false, true, false, false, "\uE768");
+        if (app.Settings.Paused)
+            menu.Add("Resume gestures", () => app.SetPaused(false), glyph: "\uE768");
         else
-            menu.Add("Pause gestures", () => app.SetPaused(true), false, true, false, false, "\uE769");
+            menu.Add("Pause gestures", () => app.SetPaused(true), glyph: "\uE769");
         menu.Separator();
 
-        menu.Add("Exit PadPilot", app.Exit, false, true, false, false, "\uE711");
+        menu.Add("Exit PadPilot", app.Exit, glyph: "\uE711");
 
         // The cursor position is read when the menu opens, so the menu appears where the icon was
         // clicked.
