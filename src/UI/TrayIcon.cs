@@ -73,7 +73,7 @@ internal sealed class TrayIcon : IDisposable
             hWnd = _app.MessageHandle,
             uID = 1,
             uFlags = flags,
-            uCallbackMessage = (uint)CallbackMessage,
+            uCallbackMessage = CallbackMessage,
             hIcon = _icon,
             szTip = tip,
             szInfo = "",
