@@ -266,8 +266,7 @@ internal sealed class TourWindow : Window
             // The 0–400 ms gap is longer than the 30 ms tick, so at least one frame lands here
             // each loop and re-arms the flash.
             if (t < 400) flashed = false;
-            var inCorner = (t >= 400 && t < 1300);
-            if (inCorner)
+            if (t >= 400 && t < 1300)
             {
                 pad.Show(Touch((5, 5)), DemoPad);
                 // The contact appears at 400 ms, the flash fires on the first tick after 900 ms,
