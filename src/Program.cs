@@ -212,15 +212,13 @@ static class Program
         app.DispatcherUnhandledException += (_, e) => { Log.Write("unhandled", e.Exception); e.Handled = true; };
         AppDomain.CurrentDomain.UnhandledException += (_, e) => Log.Write("fatal", (Exception)e.ExceptionObject);
 
-        PadPilotApp padpilot;
-
         // First run of a copy that isn't installed: offer the choice before starting. "--portable" and
         // "--startup" skip it; only the portable choice carries on in this process.
         if (!AppEnv.Sandbox && Installer.CanInstall && !Installer.IsInstalled && !args.Contains("--portable") && !args.Contains("--startup")
             && SetupWindow.Ask(false, () => mutex.ReleaseMutex()) != SetupWindow.Choice.Portable)
             return 0;
 
-        padpilot = new PadPilotApp(app.Dispatcher);
+        var padpilot = new PadPilotApp(app.Dispatcher);
 
         // Queued rather than called, so Start runs once app.Run has started the loop; if it
         // throws, the error is logged and shown, and the app shuts down with 1.
