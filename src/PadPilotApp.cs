@@ -57,7 +57,7 @@ internal sealed class PadPilotApp
     /// Newest live snapshot waiting for the UI, guarded by lock(_engine) together with _liveQueued,
     /// which is true while a dispatcher callback is already pending.
     /// </summary>
-    private (TouchFrame, PadInfo, string)? _liveFrame;
+    private (TouchFrame Frame, PadInfo Pad, string Active)? _liveFrame;
     private bool _liveQueued;
 
     // Licence has to be noticed while the app is running: a trial often ends with it open.
@@ -323,7 +323,7 @@ internal sealed class PadPilotApp
 
         _ui.BeginInvoke(DispatcherPriority.Render, () =>
         {
-            (TouchFrame, PadInfo, string)? latest;
+            (TouchFrame Frame, PadInfo Pad, string Active)? latest;
             lock (_engine)
             {
                 latest = _liveFrame;
@@ -332,7 +332,7 @@ internal sealed class PadPilotApp
                 _liveQueued = false;
             }
             if (latest is { } v)
-                SettingsWindow.Instance?.ShowTouches(v.Item1, v.Item2, v.Item3);
+                SettingsWindow.Instance?.ShowTouches(v.Frame, v.Pad, v.Active);
         });
     }
 
