@@ -21,8 +21,6 @@ using System.Windows.Shapes;
 using PadPilot.Shell;
 using Color = System.Windows.Media.Color;
 using Application = System.Windows.Application;
-using MouseEventArgs = System.Windows.Input.MouseEventArgs;
-using Path = System.IO.Path;
 
 namespace PadPilot.UI;
 

@@ -6,7 +6,6 @@
  * the settings window or the tray menu.
  */
 using System.Runtime.InteropServices;
-using PadPilot.Core;
 using PadPilot.Shell;
 
 namespace PadPilot.UI;
