@@ -214,7 +214,7 @@ internal sealed class Touchpad : IDisposable
 
     [DllImport("hid.dll")]
     private static extern int HidP_GetUsages(int reportType, ushort usagePage, ushort link,
-        [Out] ushort[] usages, ref uint length, nint preparsed, nint report, uint length2);
+        [Out] ushort[] usages, ref uint length, nint preparsed, nint report, uint reportLength);
 
     /// Is there a HID device that describes itself as a digitizer touchpad?
     public static bool Present()
